@@ -601,10 +601,8 @@ namespace EmbyMediaInterface
                                 // elapsed position; for example 30 minutes in at 20:30 gives
                                 // 20:00.
                                 DateTime startTime = time.Subtract(new TimeSpan(session.PlayState.PositionTicks.Value));
-                                // The finish time adds the full runtime to now rather than the
-                                // remaining time, so it lies later than the real end by the
-                                // position already played.
-                                pg.finishTime = DateTime.Now.Add(new TimeSpan(session.NowPlayingItem.RunTimeTicks.Value));
+                                // The finish time is the start time plus the full runtime.
+                                pg.finishTime = startTime.Add(new TimeSpan(session.NowPlayingItem.RunTimeTicks.Value));
                                 pg.startTime = startTime;
                                 pg.duration = totalRunTime;
                                 pg.file = session.NowPlayingItem.Id;
@@ -1155,12 +1153,33 @@ namespace EmbyMediaInterface
             return priority;
         }
 
+        /// <summary>
+        /// Asks the server named by the given, not yet applied, settings for its system info through
+        /// a client of its own, and reports the result through testMediaPlayerConnectionStatusChanged.
+        /// </summary>
         public MediaPlayerInterface.PluginTestResult testConnection(MediaPlayerInterface.MediaPlayerSettings settings)
         {
-
-            MediaPlayerInterface.PluginTestResult ptr = new MediaPlayerInterface.PluginTestResult(false, "Sorry, this feature is not yet implemented.");
+            MediaPlayerInterface.connectionStatusEventArgs csE = new MediaPlayerInterface.connectionStatusEventArgs();
+            csE.pluginID = pluginID;
+            csE.connectedHostProperties = "";
+            MediaPlayerInterface.PluginTestResult ptr;
+            try
+            {
+                Dictionary<string, string> testSettings = settings.settingsList.ToDictionary(setting => setting.settingName, setting => setting.settingData);
+                MediaBrowser.ApiInteraction.ApiClient testClient = new MediaBrowser.ApiInteraction.ApiClient(new MediaBrowser.Model.Logging.NullLogger(), "http://" + testSettings["serveraddress"] + ":" + testSettings["serverport"], clientName, new MediaBrowser.ApiInteraction.Device() { DeviceName = deviceName, DeviceId = clientID }, ApplicationVersion, new MediaBrowser.ApiInteraction.Cryptography.CryptographyProvider());
+                testClient.SetAuthenticationInfo(testSettings["apikey"]);
+                MediaBrowser.Model.System.SystemInfo systemInfo = testClient.GetSystemInfoAsync().Result;
+                csE.connectedHostProperties = "EmbyServer " + systemInfo.Version + " on " + systemInfo.ServerName;
+                csE.isConnected = !string.IsNullOrEmpty(systemInfo.Version);
+                ptr = new MediaPlayerInterface.PluginTestResult(csE.isConnected, csE.connectedHostProperties);
+            }
+            catch (Exception ex)
+            {
+                csE.isConnected = false;
+                ptr = new MediaPlayerInterface.PluginTestResult(false, "Could not connect to the EMBY server: " + ex.GetBaseException().Message);
+            }
+            OnTestMediaPlayerConnectionStatusChanged(csE);
             return ptr;
-
         }
 
 

@@ -59,7 +59,6 @@ namespace MediaBrowser.Model.Session
 
     public class SessionInfoDto
     {
-        public string Id { get; set; }
         public string UserId { get; set; }
         public string Client { get; set; }
         public string DeviceId { get; set; }
@@ -126,7 +125,6 @@ namespace MediaBrowser.Model.Dto
         public long? RunTimeTicks { get; set; }
         public Dictionary<string, string> ProviderIds { get; set; }
         public List<MediaBrowser.Model.Entities.MediaStream> MediaStreams { get; set; }
-        public Dictionary<string, string> ImageTags { get; set; }
         public List<string> BackdropImageTags { get; set; }
     }
 
@@ -171,6 +169,5 @@ namespace MediaBrowser.Model.Querying
     public class ItemsResult
     {
         public MediaBrowser.Model.Dto.BaseItemDto[] Items { get; set; }
-        public int TotalRecordCount { get; set; }
     }
 }

@@ -2,6 +2,7 @@
 // REST paths that the client in stubs/MediaBrowser calls, computed from a JSON data file that is
 // read again on every request.
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -127,7 +128,7 @@ namespace EmbyServer
             {
                 items = query["SortOrder"] == "Descending" ? items.OrderByDescending(i => (DateTime?)i["DateCreated"]) : items.OrderBy(i => (DateTime?)i["DateCreated"]);
             }
-            JArray found = new JArray(items);
+            List<JToken> found = items.ToList();
             return new JObject(new JProperty("Items", new JArray(found.Take(query["Limit"] != null ? Convert.ToInt32(query["Limit"]) : found.Count))), new JProperty("TotalRecordCount", found.Count));
         }
 

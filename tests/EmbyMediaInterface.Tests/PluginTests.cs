@@ -182,7 +182,8 @@ namespace EmbyMediaInterface.Tests
             List<connectionStatusEventArgs> events = new List<connectionStatusEventArgs>();
             plugin.testMediaPlayerConnectionStatusChanged += (sender, e) => events.Add((connectionStatusEventArgs)e);
             MediaPlayerSettings settings = plugin.getSettings();
-            settings.settingsList.Single(setting => setting.settingName == "apikey").settingData = "key";
+            MediaPlayerSetting apiKey = settings.settingsList.Single(setting => setting.settingName == "apikey");
+            apiKey.settingData = "key";
 
             PluginTestResult result = plugin.testConnection(settings);
             Assert.True(result.success);
@@ -191,12 +192,12 @@ namespace EmbyMediaInterface.Tests
             Assert.Equal("EmbyServer 4.8.10.0 on stand-in", events.Single().connectedHostProperties);
             Assert.Equal("", await plugin.getConnectedHostProperties());
 
-            settings.settingsList.Single(setting => setting.settingName == "apikey").settingData = "wrong";
+            apiKey.settingData = "wrong";
             result = plugin.testConnection(settings);
             Assert.False(result.success);
             Assert.Contains("401", result.message);
             server.stop();
-            settings.settingsList.Single(setting => setting.settingName == "apikey").settingData = "key";
+            apiKey.settingData = "key";
             Assert.False(plugin.testConnection(settings).success);
             Assert.All(events.Skip(1), e => Assert.False(e.isConnected));
             Assert.Equal(3, events.Count);

@@ -903,7 +903,10 @@ namespace EmbyMediaInterface
 
                                 System.Net.WebRequest request = System.Net.WebRequest.Create(path);
                                 System.Net.WebResponse response = request.GetResponse();
-                                img = System.Drawing.Image.FromStream(response.GetResponseStream());
+                                using (response)
+                                {
+                                    img = System.Drawing.Image.FromStream(response.GetResponseStream());
+                                }
 
                             }
                             catch
@@ -1025,7 +1028,10 @@ namespace EmbyMediaInterface
 
                                 System.Net.WebRequest request = System.Net.WebRequest.Create(path);
                                 System.Net.WebResponse response = request.GetResponse();
-                                img = System.Drawing.Image.FromStream(response.GetResponseStream());
+                                using (response)
+                                {
+                                    img = System.Drawing.Image.FromStream(response.GetResponseStream());
+                                }
                                 mpa.posterImage = img;
                                 // Backdrop and logo each have their own try, so a missing backdrop
                                 // or logo still returns the poster already fetched.
@@ -1048,7 +1054,10 @@ namespace EmbyMediaInterface
 
                                         request = System.Net.WebRequest.Create(path);
                                         response = request.GetResponse();
-                                        img = System.Drawing.Image.FromStream(response.GetResponseStream());
+                                        using (response)
+                                        {
+                                            img = System.Drawing.Image.FromStream(response.GetResponseStream());
+                                        }
                                         mpa.fanartImage = img;
                                     }
 
@@ -1068,7 +1077,10 @@ namespace EmbyMediaInterface
                                     path = mediaPlayerClient.GetLogoImageUrl(item, imageOpts);
                                     request = System.Net.WebRequest.Create(path);
                                     response = request.GetResponse();
-                                    img = System.Drawing.Image.FromStream(response.GetResponseStream());
+                                    using (response)
+                                    {
+                                        img = System.Drawing.Image.FromStream(response.GetResponseStream());
+                                    }
                                     mpa.logoImage = img;
                                 }
                                 catch { }

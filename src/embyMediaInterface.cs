@@ -1108,7 +1108,6 @@ namespace EmbyMediaInterface
             {
                 try
                 {
-                    MediaBrowser.Model.Querying.ItemQuery imageFilter;
                     MediaBrowser.Model.Querying.ItemFilter[] filters = new MediaBrowser.Model.Querying.ItemFilter[1];
                     // Folders are excluded so only playable items are listed.
                     filters[0] = MediaBrowser.Model.Querying.ItemFilter.IsNotFolder;
@@ -1117,7 +1116,7 @@ namespace EmbyMediaInterface
                     // requested; otherwise there is no limit and the whole library is fetched.
                     if (onlygetrecentfromlibrary) limit = 30;
 
-                    MediaBrowser.Model.Querying.ItemsResult items = mediaPlayerClient.GetItemsAsync(imageFilter = new MediaBrowser.Model.Querying.ItemQuery()
+                    MediaBrowser.Model.Querying.ItemsResult items = mediaPlayerClient.GetItemsAsync(new MediaBrowser.Model.Querying.ItemQuery()
                     {
                         SortBy = new[] { "DateCreated" },
                         SortOrder = MediaBrowser.Model.Entities.SortOrder.Descending,

@@ -531,14 +531,12 @@ namespace EmbyMediaInterface
             string channels = "";
 
 
-            string itemname = "";
-                itemname = item.Name;
+            string itemname = item.Name;
             foreach (MediaBrowser.Model.Entities.MediaStream a in item.MediaStreams)
             {
                 if (a.Type == MediaBrowser.Model.Entities.MediaStreamType.Video)
                 {
-                    int res = a.Height.Value;
-                    resolution = res.ToString();
+                    resolution = a.Height.Value.ToString();
                     aspectRatio = item.AspectRatio;
                 }
                 if (a.Type == MediaBrowser.Model.Entities.MediaStreamType.Audio)

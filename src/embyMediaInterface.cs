@@ -827,10 +827,9 @@ namespace EmbyMediaInterface
                                                     // colon, or with non-numeric parts, throws here and
                                                     // leaves aspectRatio at 0.
                                                     int pos = arString.IndexOf(':');
-                                                    string s1 = arString.Substring(0, pos);
-                                                    string s2 = arString.Substring(pos + 1, arString.Length - (pos + 1));
-                                                    double d3 = Convert.ToDouble(s1) / Convert.ToDouble(s2);
-                                                    pdObject.aspectRatio = d3;
+                                                    string arWidth = arString.Substring(0, pos);
+                                                    string arHeight = arString.Substring(pos + 1, arString.Length - (pos + 1));
+                                                    pdObject.aspectRatio = Convert.ToDouble(arWidth) / Convert.ToDouble(arHeight);
                                                 }
                                                 catch
                                                 {

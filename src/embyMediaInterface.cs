@@ -594,11 +594,10 @@ namespace EmbyMediaInterface
                                 // runtime yields infinity or NaN rather than an exception, and a
                                 // missing position or runtime throws and leaves the defaults.
                                 pg.progress = Convert.ToDouble(currentPosition) / Convert.ToDouble(totalRuntime) * 100;
-                                DateTime time = DateTime.Now;
                                 // One tick is 100 nanoseconds, so the start time is now minus the
                                 // elapsed position; for example 30 minutes in at 20:30 gives
                                 // 20:00.
-                                DateTime startTime = time.Subtract(new TimeSpan(session.PlayState.PositionTicks.Value));
+                                DateTime startTime = DateTime.Now.Subtract(new TimeSpan(session.PlayState.PositionTicks.Value));
                                 // The finish time is the start time plus the full runtime.
                                 pg.finishTime = startTime.Add(new TimeSpan(session.NowPlayingItem.RunTimeTicks.Value));
                                 pg.startTime = startTime;

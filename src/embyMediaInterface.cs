@@ -584,8 +584,8 @@ namespace EmbyMediaInterface
                                 MediaBrowser.Model.Dto.BaseItemDto item = mediaPlayerClient.GetItemAsync(session.NowPlayingItem.Id, session.UserId).Result;
                                 long currentPosition = session.PlayState.PositionTicks.Value;
                                 long totalRuntime = session.NowPlayingItem.RunTimeTicks.Value;
-                                string totalRunTime = new TimeSpan(totalRuntime).ToString("hh\\:mm\\:ss");
-                                string currentPositionN = new TimeSpan(currentPosition).ToString("hh\\:mm\\:ss");
+                                string totalRuntimeText = new TimeSpan(totalRuntime).ToString("hh\\:mm\\:ss");
+                                string currentPositionText = new TimeSpan(currentPosition).ToString("hh\\:mm\\:ss");
                                 DateTime scheduledStart = DateTime.Now - new TimeSpan(session.PlayState.PositionTicks.Value);
                                 DateTime scheduledFinish = DateTime.Now + new TimeSpan(session.NowPlayingItem.RunTimeTicks.Value);
 
@@ -601,7 +601,7 @@ namespace EmbyMediaInterface
                                 // The finish time is the start time plus the full runtime.
                                 pg.finishTime = startTime.Add(new TimeSpan(session.NowPlayingItem.RunTimeTicks.Value));
                                 pg.startTime = startTime;
-                                pg.duration = totalRunTime;
+                                pg.duration = totalRuntimeText;
                                 pg.file = session.NowPlayingItem.Id;
 
                             }
@@ -790,8 +790,8 @@ namespace EmbyMediaInterface
 
 
                             long totalRuntime = session.NowPlayingItem.RunTimeTicks.Value;
-                            string totalRunTime = new TimeSpan(totalRuntime).ToString("hh\\:mm\\:ss");
-                            string currentPositionN = new TimeSpan(session.PlayState.PositionTicks.Value).ToString("hh\\:mm\\:ss");
+                            string totalRuntimeText = new TimeSpan(totalRuntime).ToString("hh\\:mm\\:ss");
+                            string currentPositionText = new TimeSpan(session.PlayState.PositionTicks.Value).ToString("hh\\:mm\\:ss");
                             DateTime scheduledStart = DateTime.Now - new TimeSpan(session.PlayState.PositionTicks.Value);
                             DateTime scheduledFinish = DateTime.Now + new TimeSpan(session.NowPlayingItem.RunTimeTicks.Value);
 

@@ -458,7 +458,7 @@ namespace EmbyMediaInterface
         public MediaPlayerInterface.playbackStatus getPlaybackStatus()
         {
             // Defaults to stopped, so no matching session, or any error, reports stopped.
-            MediaPlayerInterface.playbackStatus playStatus = MediaPlayerInterface.playbackStatus.stopped;
+            MediaPlayerInterface.playbackStatus status = MediaPlayerInterface.playbackStatus.stopped;
             try
             {
                 MediaBrowser.Model.Querying.SessionQuery query = new MediaBrowser.Model.Querying.SessionQuery()
@@ -492,17 +492,17 @@ namespace EmbyMediaInterface
                         // later matching session.
                         if (session.NowPlayingItem != null && session.NowPlayingItem.Type == "Movie")
                         {
-                            playStatus = MediaPlayerInterface.playbackStatus.playing;
-                            return playStatus;
+                            status = MediaPlayerInterface.playbackStatus.playing;
+                            return status;
                         
                         }
                         if (session.PlayState.IsPaused)
                         {
-                            playStatus = MediaPlayerInterface.playbackStatus.paused;
+                            status = MediaPlayerInterface.playbackStatus.paused;
                         }
                         else
                         {
-                            playStatus = MediaPlayerInterface.playbackStatus.stopped;
+                            status = MediaPlayerInterface.playbackStatus.stopped;
                         }
                     }
                 }
@@ -514,7 +514,7 @@ namespace EmbyMediaInterface
                 // status returned here stays stopped.
                 InitInterface();
             }
-            return playStatus;
+            return status;
         }
 
 

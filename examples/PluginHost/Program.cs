@@ -1,5 +1,5 @@
 // A short example of the poster-display host program's part, which can't be had here: it loads the
-// plugin from its assembly, uses it only through IMediaPlayerInterface and prints what each job gives.
+// plugin from its assembly, uses it only through IMediaPlayerInterface and prints what each call gives.
 using System;
 using System.Drawing;
 using System.IO;
